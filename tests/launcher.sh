@@ -9,6 +9,7 @@ P=8900
 passed=0 failed=0
 check() { if eval "$2"; then passed=$((passed + 1)); else failed=$((failed + 1)); echo "FAIL: $1"; fi; }
 wait_for() { for _ in $(seq 100); do eval "$1" && return 0; sleep 0.3; done; return 1; }
+code() { curl -s -o /dev/null -w "%{http_code}" "$@"; }
 raw() { exec 3<>/dev/tcp/127.0.0.1/$P; printf "$1" >&3; head -n 1 <&3 | tr -d '\r'; exec 3<&-; }
 
 # Serve only
@@ -21,10 +22,10 @@ check "GET / sends its headers" 'grep -q "^Content-Type: text/html; charset=utf-
 check "HEAD / sends the same head and no body" 'cmp -s "$work/get.head" "$work/head.head" && [ "$(curl -s -X HEAD --max-time 5 http://127.0.0.1:$P/ | wc -c)" = 0 ]'
 
 # Request rules
-check "%-decoded path with its query dropped gives 200" '[ "$(curl -s -o /dev/null -w "%{http_code}" "http://127.0.0.1:$P/%69ndex.html?x=1")" = 200 ]'
-check "unknown path gives 404" '[ "$(curl -s -o /dev/null -w "%{http_code}" http://127.0.0.1:$P/missing.js)" = 404 ]'
-check "foreign Host gives 403" '[ "$(curl -s -o /dev/null -w "%{http_code}" -H "Host: example.com:$P" http://127.0.0.1:$P/)" = 403 ]'
-check "POST gives 405" '[ "$(curl -s -o /dev/null -w "%{http_code}" -X POST http://127.0.0.1:$P/)" = 405 ]'
+check "%-decoded path with its query dropped gives 200" '[ "$(code "http://127.0.0.1:$P/%69ndex.html?x=1")" = 200 ]'
+check "unknown path gives 404" '[ "$(code http://127.0.0.1:$P/missing.js)" = 404 ]'
+check "foreign Host gives 403" '[ "$(code -H "Host: example.com:$P" http://127.0.0.1:$P/)" = 403 ]'
+check "POST gives 405" '[ "$(code -X POST http://127.0.0.1:$P/)" = 405 ]'
 check "request line of two parts gives 400" '[ "$(raw "GET /\r\nHost: 127.0.0.1:$P\r\n\r\n")" = "HTTP/1.1 400 Bad Request" ]'
 check "head of 16 KiB gives 400" '[ "$(raw "GET / HTTP/1.1\r\nX: $(head -c 16365 /dev/zero | tr "\0" a)")" = "HTTP/1.1 400 Bad Request" ]'
 kill $server; wait $server 2>/dev/null
